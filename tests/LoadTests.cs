@@ -57,6 +57,7 @@ namespace MachineArbalest.Tests
             Run(player, 1);
             Assert.Equal(360f, player.m_projectiles.Last());
             Assert.Equal(1, LogCount("Configuration reloaded from disk."));
+            Assert.Equal(0, LogCount("Config file busy"));
         }
 
         [Fact]
