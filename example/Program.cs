@@ -26,7 +26,7 @@ var player = new GameObject("Player").AddComponent<Player>();
 Player.m_localPlayer = player;
 player.m_rightItem = weapon;
 player.m_skillLevels[weapon.m_shared.m_skillType] = 50f;
-var ammo = StandInItems.Ammo(weapon, ammoCount);
+var ammo = ammoCount > 0 ? StandInItems.Ammo(weapon, ammoCount) : null;
 if (ammo != null)
     player.m_inventory.Add(ammo);
 
@@ -56,7 +56,7 @@ System.Console.WriteLine($"{args[0]} {weapon.m_shared.m_name}, {(click ? "clicke
 System.Console.WriteLine($"  shots: {shots}");
 System.Console.WriteLine($"  projectiles: {player.m_projectiles.Count}, damage "
     + string.Join(", ", player.m_projectiles.GroupBy(damage => damage).Select(group => $"{group.Key} x{group.Count()}")));
-System.Console.WriteLine($"  ammo left: {(ammo == null ? "none used" : ammo.m_stack.ToString())}");
+System.Console.WriteLine($"  ammo left: {(ammo == null ? "none" : ammo.m_stack.ToString())}");
 System.Console.WriteLine($"  stamina {player.m_stamina:0.##}, eitr {player.m_eitr:0.##}, health {player.m_health:0.##} (of 300, 300, 100)");
 System.Console.WriteLine($"  durability {weapon.m_durability:0.##} of 200, pushback {player.m_pushback:0.##}");
 System.Console.WriteLine("  messages: " + string.Join(" | ", player.m_messages));

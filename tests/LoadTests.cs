@@ -43,7 +43,7 @@ namespace MachineArbalest.Tests
             File.WriteAllText(ConfigPath, text.Replace("DamageMultiplier = 1", "DamageMultiplier = 3"));
             Frames(0.2);
             Run(player, 1);
-            Frames(0.6);
+            Frames(0.9);
             Run(player, 1, hold: false);
             Run(player, 1);
             Assert.Equal(new[] { 120f, 360f }, player.m_projectiles);
