@@ -210,6 +210,8 @@ public class Attack
     public int m_projectileBurstsFired;
     internal bool m_animated;
     private float m_time;
+    /// <summary>How far a bow was drawn, 0 to 1; its projectiles' damage scales with it.</summary>
+    private float m_draw;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
@@ -233,6 +235,7 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        m_draw = attackDrawPercentage;
         float stamina = GetAttackStamina();
         float eitr = GetAttackEitr();
         float health = GetAttackHealth();
@@ -252,6 +255,7 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        m_draw = drawTime;
         return Fire();
     }
 
@@ -282,7 +286,7 @@ public class Attack
         m_projectileAttackStarted = true;
         m_projectileBurstsFired++;
         float ammoDamage = m_ammoItem != null ? m_ammoItem.m_shared.m_damage : 0f;
-        m_character.m_projectiles.Add((m_weapon.m_shared.m_damage + ammoDamage) * m_damageMultiplier);
+        m_character.m_projectiles.Add((m_weapon.m_shared.m_damage + ammoDamage) * m_damageMultiplier * (m_bowDraw ? m_draw : 1f));
         m_weapon.m_durability -= m_weapon.m_shared.m_durabilityDrain;
         m_character.m_pushback += m_recoilPushback;
     }

@@ -26,7 +26,8 @@ namespace MachineArbalest.Tests
             var player = Spawn("arbalest");
             player.SetWeaponLoaded(player.m_rightItem);
             Click(player);
-            Run(player, 105, hold: false);
+            // The shot, a 2 s reload, a shot, and the next reload under way.
+            Run(player, 130, hold: false);
             Assert.Equal(2, player.m_projectiles.Count);
 
             player.CancelReloadAction();
