@@ -349,10 +349,10 @@ namespace Calvezo.MachineArbalest
 
             // The cycle cost is always charged here; the attack's own cost only when it is not
             // charged per burst.
-            bool burstUsesResources = !attack.m_perBurstResourceUsage;
-            player.UseStamina(cycleStamina + (burstUsesResources ? attackStamina : 0f));
-            player.UseEitr(cycleEitr + (burstUsesResources ? attackEitr : 0f));
-            if (burstUsesResources)
+            bool chargeAttackCost = !attack.m_perBurstResourceUsage;
+            player.UseStamina(cycleStamina + (chargeAttackCost ? attackStamina : 0f));
+            player.UseEitr(cycleEitr + (chargeAttackCost ? attackEitr : 0f));
+            if (chargeAttackCost)
                 player.UseHealth(Mathf.Min(player.GetHealth() - 1f, healthUsage));
             Diag.Log("cost", $"Shot cost: stamina {attackStamina:0.##} attack + {cycleStamina:0.##} reload/draw, "
                 + $"eitr {attackEitr:0.##} attack + {cycleEitr:0.##} reload/draw");
