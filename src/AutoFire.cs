@@ -273,7 +273,7 @@ namespace Calvezo.MachineArbalest
             attack.m_weapon = weapon;
             // The clone fires one complete attack per timer tick, without a reload after it or a
             // continuing loop.
-            attack.m_requiresReload = false; // no reload between shots
+            attack.m_requiresReload = false;
             attack.m_loopingAttack = false;
 
             // Applied to the clone, so the weapon's own Attack keeps its base values.
@@ -344,7 +344,7 @@ namespace Calvezo.MachineArbalest
             attack.m_animEvent = player.m_animEvent;
 
             // Draw time 1 is a full draw, so bow shots always come out at full draw.
-            float drawTime = attack.m_bowDraw ? 1f : 0f; // bows fire as if fully drawn
+            float drawTime = attack.m_bowDraw ? 1f : 0f;
             attack.StartWithoutAnimation(player, player.m_body, player.m_visEquipment, weapon, drawTime);
 
             // The cycle cost is always charged here; the attack's own cost only when it is not
@@ -437,7 +437,7 @@ namespace Calvezo.MachineArbalest
         {
             s_firing = false;
             s_toggledOn = false;
-            s_latchedUntilRelease = true; // wait for a release before trying again
+            s_latchedUntilRelease = true;
             player.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType);
         }
 

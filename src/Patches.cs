@@ -148,7 +148,7 @@ namespace Calvezo.MachineArbalest
             Diag.Log("ammo", $"Ammo: {ammo.m_shared.m_name} free shot (AmmoCostMultiplier {multiplier:0.###})");
             // A free shot still records this ammo, so it sets the projectile and damage without
             // being removed.
-            __instance.m_ammoItem = ammo; // the shot still uses this ammo's projectile and damage
+            __instance.m_ammoItem = ammo;
             ammoItem = ammo;
             __result = true;
             return false;
