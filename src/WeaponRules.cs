@@ -14,14 +14,12 @@ namespace Calvezo.MachineArbalest
         {
             if (weapon == null)
                 return Category.None;
-            var skill = weapon.m_shared.m_skillType;
-            switch (skill)
+            switch (weapon.m_shared.m_skillType)
             {
+                case Skills.SkillType.Crossbows: return Category.Crossbow;
                 case Skills.SkillType.Bows: return Category.Bow;
                 case Skills.SkillType.ElementalMagic: return Category.Staff;
             }
-            if (skill == Skills.SkillType.Crossbows)
-                return Category.Crossbow;
             return Category.None;
         }
 
